@@ -1,0 +1,253 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+
+using System.IO;
+using System.Net;
+using System.Text;
+
+namespace fuyomi_start
+{
+    static class Program
+    {
+        static bool _auto = true;
+        public static string URL = "http://updates.example/app/f/1/";
+        public const string URL_beta = "http://updates.example/app/f/b/";
+        public const string URL_100 = "http://updates.example/app/f/1/";
+        static string _local_version = "";
+        static bool _beta = false;
+
+        public static bool PrevInstance()
+        {
+            string procName = Process.GetCurrentProcess().ProcessName;
+            if (Process.GetProcessesByName(procName).Length > 1)
+            {
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// アプリケーションのメイン エントリ ポイントです。
+        /// </summary>
+        [STAThread]
+        static void Main()
+        {
+            // 起動制御
+            bool f = PrevInstance();
+            if (f)
+            {
+                MessageBox.Show("多重起動はできません。");
+                Application.Exit();
+                return;
+            }
+
+            try
+            {
+                GetLocalVersion(); // ローカルのバージョンを取得
+
+                const int RETRY_COUNT = 10; // 最大何回試すか
+
+                string fn = "fuyomi.exe";
+                if (!File.Exists(fn))
+                {
+                    _auto = false;
+                    MessageBox.Show("バージョンアップに失敗しました");
+                }
+                else
+                {
+                    // 別ソフトが開いているなら先に閉じるのを待つ
+                    _auto = false;
+                    for (int i = 0; i < RETRY_COUNT; i++)
+                    {
+                        try
+                        {
+                            FileStream fs = new FileStream(fn, FileMode.Open, FileAccess.Write);
+                            fs.Close();
+                            _auto = true;
+                            break;
+                        }
+                        catch
+                        {
+                            System.Threading.Thread.Sleep(1000);
+                        }
+                    }
+                }
+
+                if (_auto)
+                {
+                    string url2 = URL + "ver.php?v=" + _local_version;
+
+                    // リスト取得
+                    WebClient get_list = new WebClient();
+                    get_list.Encoding = System.Text.Encoding.Default;
+                    string res = get_list.DownloadString(url2);
+                    get_list.Dispose();
+
+                    string[] lines = res.Split(new Char[] { '\n' });
+                    if (lines.Length > 0)
+                    {
+
+                        // 最新バージョン取得
+                        string new_version = lines[0];
+
+                        if (_local_version != new_version)
+                        {
+                            // 更新確認
+                            string s3 = "\n現在:" + _local_version + " → 最新：" + new_version;
+                            string s4 = "\n" + _local_version + " → " + new_version;
+                            DialogResult result =
+                               MessageBox.Show("最新バージョンに更新しますか？" + s3,
+                                               "バージョンアップ",
+                                               MessageBoxButtons.YesNo,
+                                               MessageBoxIcon.Question);
+                            if (result == DialogResult.Yes)
+                            {
+
+                                string fn1 = "";
+                                int ng = 0;
+                                int cycle = 0;
+                                // 本体更新
+                                foreach (string s in lines)
+                                {
+
+                                    // 1行目はバージョン情報なのでexe本体を対象にする
+                                    if (cycle == 0)
+                                    {
+                                        fn1 = "fuyomi.exe";
+                                    }
+                                    else
+                                    {
+                                        fn1 = s;
+                                    }
+
+                                    // ダウンロード
+                                    ng += DownLoad(fn1);
+
+                                    cycle++;
+                                    if (cycle > 0)
+                                    {
+                                        break;
+                                    }
+
+
+                                }
+
+                                // 新バージョン情報の保存
+
+                                if (ng > 0)
+                                {
+                                    MessageBox.Show("バージョンアップに失敗しました\n考えられる原因：既にソフトが起動している\n解決策；ソフトを終了する");
+                                }
+                                else
+                                {
+                                    StreamWriter sr1 = new StreamWriter(@"data\ver.txt", false, System.Text.Encoding.Default);
+                                    sr1.Write(new_version);
+                                    sr1.Close();
+
+                                    MessageBox.Show("最新バージョンに更新しました" + s4,
+                                                    "更新完了",
+                                                    MessageBoxButtons.OK);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // バージョンが最新の場合
+                            MessageBox.Show("最新バージョンです。");
+                        }
+
+
+                    }
+                }
+
+                // ソフト起動の部分
+                try
+                {
+                    System.Diagnostics.Process.Start("fuyomi.exe");
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
+                    MessageBox.Show("起動できませんでした");
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+                MessageBox.Show("バージョンアップに失敗しました");
+            }
+
+            Application.Exit(); // 一旦起動側は終了して再起動させる
+        }
+
+
+        private static int DownLoad(string fn)
+        {
+
+
+            try
+            {
+                string xUrl = URL + fn;
+                string xFileName = "" + fn.Replace("/", @"\");
+
+
+                System.Net.HttpWebRequest hwrq = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(xUrl);
+                System.Net.HttpWebResponse hwrp = (System.Net.HttpWebResponse)hwrq.GetResponse();
+
+                System.IO.Stream readStream = hwrp.GetResponseStream();
+                System.IO.FileStream writeStream =
+                  new System.IO.FileStream(xFileName,
+                              System.IO.FileMode.Create,
+                              System.IO.FileAccess.Write);
+
+                byte[] wbuf = new byte[1024];
+                int len;
+                while (true)
+                {
+                    len = readStream.Read(wbuf, 0, wbuf.Length);
+                    if (len == 0)
+                    {
+                        break;
+                    }
+
+                    writeStream.Write(wbuf, 0, len);
+                }
+
+                writeStream.Close();
+                readStream.Close();
+
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+                return 1;
+            }
+
+            return 0;
+        }
+
+        public static void GetLocalVersion()
+        {
+            try
+            {
+                StreamReader sr = new StreamReader(@"data\ver.txt", Encoding.Default);
+                _local_version = sr.ReadLine();
+                sr.Close();
+
+                if (_local_version.Length > 0)
+                {
+                    if (_local_version.Substring(0, 1) == "b")
+                    {
+                        _beta = true;
+                        URL = URL_beta;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+            }
+        }
+    }
+}
