@@ -39,7 +39,7 @@ requests() { grep -c 'GET ' "$D/requests"; }
 unchanged() { cmp -s "$APP" "$D/app/fuyomi.exe" && [ "$(cat "$D/app/data/ver.txt")" = "$1" ]; }
 check() { # check NAME STEP...: the case passes when every step, run in order, succeeds
   local name=$1 step; shift
-  for step; do eval "$step" || { echo "FAIL $name: $step"; failed=$((failed + 1)); return; }; done
+  for step; do eval "$step" || { echo "FAIL $name: $step"; failed=$((failed + 1)); kill "$L" 2>/dev/null; return; }; done
   echo "ok $name"; passed=$((passed + 1))
 }
 
