@@ -184,7 +184,8 @@ namespace fuyomi_start
 
         private static int DownLoad(string fn)
         {
-
+            System.IO.Stream readStream = null;
+            System.IO.FileStream writeStream = null;
 
             try
             {
@@ -195,9 +196,10 @@ namespace fuyomi_start
                 System.Net.HttpWebRequest hwrq = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(xUrl);
                 System.Net.HttpWebResponse hwrp = (System.Net.HttpWebResponse)hwrq.GetResponse();
 
-                System.IO.Stream readStream = hwrp.GetResponseStream();
-                System.IO.FileStream writeStream =
-                  new System.IO.FileStream(xFileName,
+                readStream = hwrp.GetResponseStream();
+                // 途中で切れても本体を壊さないよう、一時ファイルに受け取ってから置き換える
+                writeStream =
+                  new System.IO.FileStream(xFileName + ".tmp",
                               System.IO.FileMode.Create,
                               System.IO.FileAccess.Write);
 
@@ -214,14 +216,25 @@ namespace fuyomi_start
                     writeStream.Write(wbuf, 0, len);
                 }
 
+                if (hwrp.ContentLength >= 0 && writeStream.Length != hwrp.ContentLength)
+                {
+                    throw new IOException("ダウンロードが途中で切れました");
+                }
                 writeStream.Close();
                 readStream.Close();
+                File.Copy(xFileName + ".tmp", xFileName, true);
+                File.Delete(xFileName + ".tmp");
 
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
                 return 1;
+            }
+            finally
+            {
+                if (writeStream != null) writeStream.Close();
+                if (readStream != null) readStream.Close();
             }
 
             return 0;

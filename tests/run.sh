@@ -69,6 +69,9 @@ setup notfound 1.0 1 1.1; rm "$D/srv/1/fuyomi.exe"; launch
 check "failure: download fails" 'click Yes' 'click OK' exited started 'grep -q "fuyomi.exe HTTP/1.[01]\" 404" "$D/requests"' \
   'unchanged 1.0'
 
+SERVER=$PWD/tests/cutoff_server.py setup cutoff 1.0 1 1.1; launch
+check "failure: download cut off partway" 'click Yes' 'click OK' exited started 'unchanged 1.0'
+
 setup unreachable 1.0 1 1.1; kill "${PIDS[-1]}"; launch
 check "failure: server unreachable" 'click OK' exited 'sleep 1; [ ! -e "$D/app/started.txt" ]'
 
