@@ -34,8 +34,7 @@ namespace fuyomi_start
         static void Main()
         {
             // 起動制御
-            bool f = PrevInstance();
-            if (f)
+            if (PrevInstance())
             {
                 MessageBox.Show("多重起動はできません。");
                 Application.Exit();
@@ -190,7 +189,7 @@ namespace fuyomi_start
             try
             {
                 string xUrl = URL + fn;
-                string xFileName = "" + fn.Replace("/", @"\");
+                string xFileName = fn.Replace("/", @"\");
 
 
                 System.Net.HttpWebRequest hwrq = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(xUrl);
