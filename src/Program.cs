@@ -75,12 +75,12 @@ namespace fuyomi_start
 
                 if (_auto)
                 {
-                    string url2 = URL + "ver.php?v=" + _local_version;
+                    string ver_url = URL + "ver.php?v=" + _local_version;
 
                     // リスト取得
                     WebClient get_list = new WebClient();
                     get_list.Encoding = System.Text.Encoding.Default;
-                    string res = get_list.DownloadString(url2);
+                    string res = get_list.DownloadString(ver_url);
                     get_list.Dispose();
 
                     string[] lines = res.Split(new Char[] { '\n' });
@@ -93,17 +93,17 @@ namespace fuyomi_start
                         if (_local_version != new_version)
                         {
                             // 更新確認
-                            string s3 = "\n現在:" + _local_version + " → 最新：" + new_version;
-                            string s4 = "\n" + _local_version + " → " + new_version;
+                            string ask_versions = "\n現在:" + _local_version + " → 最新：" + new_version;
+                            string done_versions = "\n" + _local_version + " → " + new_version;
                             DialogResult result =
-                               MessageBox.Show("最新バージョンに更新しますか？" + s3,
+                               MessageBox.Show("最新バージョンに更新しますか？" + ask_versions,
                                                "バージョンアップ",
                                                MessageBoxButtons.YesNo,
                                                MessageBoxIcon.Question);
                             if (result == DialogResult.Yes)
                             {
 
-                                string fn1 = "";
+                                string target_fn = "";
                                 int ng = 0;
                                 int cycle = 0;
                                 // 本体更新
@@ -113,15 +113,15 @@ namespace fuyomi_start
                                     // 1行目はバージョン情報なのでexe本体を対象にする
                                     if (cycle == 0)
                                     {
-                                        fn1 = "fuyomi.exe";
+                                        target_fn = "fuyomi.exe";
                                     }
                                     else
                                     {
-                                        fn1 = s;
+                                        target_fn = s;
                                     }
 
                                     // ダウンロード
-                                    ng += DownLoad(fn1);
+                                    ng += DownLoad(target_fn);
 
                                     cycle++;
                                     if (cycle > 0)
@@ -140,11 +140,11 @@ namespace fuyomi_start
                                 }
                                 else
                                 {
-                                    StreamWriter sr1 = new StreamWriter(@"data\ver.txt", false, System.Text.Encoding.Default);
-                                    sr1.Write(new_version);
-                                    sr1.Close();
+                                    StreamWriter sw = new StreamWriter(@"data\ver.txt", false, System.Text.Encoding.Default);
+                                    sw.Write(new_version);
+                                    sw.Close();
 
-                                    MessageBox.Show("最新バージョンに更新しました" + s4,
+                                    MessageBox.Show("最新バージョンに更新しました" + done_versions,
                                                     "更新完了",
                                                     MessageBoxButtons.OK);
                                 }
